@@ -1,0 +1,8 @@
+namespace Lorvinor.Elvis.MQTT
+{
+    public enum MQTTContentType
+    {
+        Text,
+        Json
+    }
+}
