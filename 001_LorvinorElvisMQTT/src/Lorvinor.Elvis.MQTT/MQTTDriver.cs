@@ -105,6 +105,7 @@ namespace Lorvinor.Elvis.MQTT
             }
             catch (Exception e)
             {
+                InternalDisconnect();
                 StartReconnectTimer();
                 Log.Warn(e);
             }
@@ -441,6 +442,12 @@ namespace Lorvinor.Elvis.MQTT
         }
 
         #region Helper
+
+        private List<JProperty> GetMarkedTokens(JToken token)
+        {
+            // Marked are the properties whose value is null in the pattern
+            return (token as JContainer)?.Descendants().OfType<JProperty>().Where(s => s.Value.Type == JTokenType.Null).ToList();
+        }
 
         private string GetPayloadPath(string path, JToken token)
         {
