@@ -20,19 +20,18 @@ namespace Microsoft.Windows.Design.Metadata
     /// </summary>
     public class AttributeCallbackBuilder
     {
+        private readonly Type _type;
+        private readonly Dictionary<Tuple<Type, string>, List<Attribute>> _attributes;
+
         internal AttributeCallbackBuilder(Type type, Dictionary<Tuple<Type, string>, List<Attribute>> attributes)
         {
-            Type = type;
+            _type = type;
             _attributes = attributes;
         }
 
-        private readonly Dictionary<Tuple<Type, string>, List<Attribute>> _attributes;
-
-        public Type Type { get; }
-
         public void AddCustomAttributes(string memberName, params Attribute[] attributes)
         {
-            var key = Tuple.Create(Type, memberName);
+            var key = Tuple.Create(_type, memberName);
             if (!_attributes.ContainsKey(key))
             {
                 _attributes[key] = new List<Attribute>();

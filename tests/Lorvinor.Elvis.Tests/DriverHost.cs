@@ -9,6 +9,10 @@ using Lorvinor.Elvis.CustomBehaviour;
 using Lorvinor.Elvis.MQTT;
 using Lorvinor.Elvis.Server;
 using MQTTnet;
+using Xunit;
+
+// One test at a time: the config file suggestions' parallel query holds the thread pool for seconds, which delays the MQTT clients of other tests
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Lorvinor.Elvis.Tests
 {
