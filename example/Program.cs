@@ -82,13 +82,18 @@ namespace Lorvinor.Elvis.Example
             {
                 string[] parts = line.Split(' ', 2);
                 DatapointType datapointType = port.GetDatapointTypeFromAddress(parts[0]);
+                if (parts.Length < 2 || datapointType == null)
+                {
+                    Console.WriteLine("Not written: \"{0}\" is not \"address value\" with a datapoint's address", line);
+                    continue;
+                }
                 try
                 {
                     driver.WriteValue(parts[0], Property.CoerceValue(parts[1], datapointType.DataType), datapointType);
                 }
-                catch (Exception e) when (parts.Length < 2 || datapointType == null || e is FormatException || e is ArgumentException)
+                catch (Exception e) when (e is FormatException || e is ArgumentException)
                 {
-                    Console.WriteLine("Not written: \"{0}\" is not \"address value\" of a datapoint's address and type", line);
+                    Console.WriteLine("Not written: {0}", e.Message);
                 }
             }
             // Lets the broker's answers to the last writes arrive

@@ -62,7 +62,7 @@ namespace Lorvinor.Elvis.Tests
 
         public bool WaitForStatus(bool isConnected, int seconds = 5)
         {
-            return WaitFor(() => Statuses.LastOrDefault() == isConnected ? "yes" : null, seconds) != null;
+            return WaitFor(() => Statuses.LastOrDefault() == isConnected ? Statuses : null, seconds) != null;
         }
 
         public static T WaitFor<T>(Func<T> probe, int seconds = 5) where T : class
