@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -50,6 +51,8 @@ namespace Lorvinor.Elvis.Tests
         {
             File.WriteAllText(Path.Combine(_dataFolder, "pattern.xml"), "<MQTTDriverConfiguration ContentType=\"Json\" PayloadPattern='{\"temp\":null,\"on\":null}' />");
             var payloads = new ConcurrentQueue<MqttApplicationMessage>();
+            // A host with a decimal comma: the JSON values are written and read without its culture
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             using (DriverHost.Observe(_broker.Port, "json/#", payloads))
             using (var host = new DriverHost(Configuration("json", "pattern.xml"), _dataFolder, DriverHost.Datapoint("sensor/temp", typeof(double)), DriverHost.Datapoint("sensor/on", typeof(bool))))
             {
@@ -61,6 +64,15 @@ namespace Lorvinor.Elvis.Tests
                 Assert.Equal(true, host.WaitForValue(Receive, "sensor/on"));
 
                 Assert.Equal("{\"temp\":21.5,\"on\":true}", DriverHost.WaitFor(() => payloads.FirstOrDefault(m => m.Topic == "json/sensor/on"))?.ConvertPayloadToString());
+            }
+
+            // A property named as the topic's parent holds the address and the value
+            File.WriteAllText(Path.Combine(_dataFolder, "named.xml"), "<MQTTDriverConfiguration ContentType=\"Json\" PayloadPattern='{\"tank\":null}' />");
+            using (var host = new DriverHost(Configuration("json", "named.xml"), _dataFolder, DriverHost.Datapoint("tank/level", typeof(double))))
+            {
+                host.Driver.Open();
+                host.Write("tank/level", 0.75);
+                Assert.Equal(0.75, host.WaitForValue(Receive, "tank/level"));
             }
         }
 
@@ -107,14 +119,19 @@ namespace Lorvinor.Elvis.Tests
             using (var host = new DriverHost(Configuration("missing", "missing.xml"), _dataFolder))
             {
                 Assert.Throws<MessagingPortException>(() => host.Driver.Open());
+                host.Driver.Port = null;
+                Assert.Throws<MessagingPortException>(() => host.Driver.Open());
             }
         }
 
-        [Fact]
-        public void WithoutReceivingDatapointsEveryTopicUnderThePrefixIsReceived()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void WithoutReceivingDatapointsEveryTopicUnderThePrefixIsReceived(bool withPort)
         {
             using (var host = new DriverHost(Configuration("all"), _dataFolder))
             {
+                host.Driver.Port = withPort ? host.Port : null;
                 host.Driver.Open();
                 DriverHost.Publish(_broker.Port, "all/any/topic", "text");
                 Assert.Equal("text", host.WaitForValue(Receive, "any/topic"));

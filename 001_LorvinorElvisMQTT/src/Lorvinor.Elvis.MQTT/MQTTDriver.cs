@@ -175,7 +175,7 @@ namespace Lorvinor.Elvis.MQTT
             }
             else
             {
-                string projectDataFolder = Path.GetDirectoryName(((ServerProjectHandler)Port.Item.Project.ProjectHandler).ProjectDataUrl);
+                string projectDataFolder = Path.GetDirectoryName(((ServerProjectHandler)Port?.Item.Project.ProjectHandler)?.ProjectDataUrl);
                 if (projectDataFolder != null && File.Exists(Path.Combine(projectDataFolder, ConfigObject.ConfigFile)))
                 {
                     configFilePath = Path.Combine(projectDataFolder, ConfigObject.ConfigFile);
@@ -213,7 +213,7 @@ namespace Lorvinor.Elvis.MQTT
             _client.MqttMsgPublished += OnMqttMsgPublished;
             _client.ConnectionClosed += OnConnectionClosed;
 
-            byte returnCode = _client.Connect(_clientId, ConfigObject.UserName, ConfigObject.Password, false, 0, false, null, null, !_receivingAddresses.Any(), 60);
+            byte returnCode = _client.Connect(_clientId, ConfigObject.UserName, ConfigObject.Password, false, 0, false, null, null, _receivingAddresses == null || !_receivingAddresses.Any(), 60);
             if (returnCode != 0)
             {
                 throw new ProcessPortException(string.Format("Could not connect, return code {0}", returnCode));
@@ -241,7 +241,7 @@ namespace Lorvinor.Elvis.MQTT
                 _client.MqttMsgPublished -= OnMqttMsgPublished;
                 _client.ConnectionClosed -= OnConnectionClosed;
 
-                if (_receivingAddresses.Any())
+                if (_receivingAddresses != null && _receivingAddresses.Any())
                 {
                     string[] completeAddresses = _receivingAddresses.Select(s => string.IsNullOrEmpty(ConfigObject.Prefix) ? s.Item1 : ConfigObject.Prefix + "/" + s.Item1).ToArray();
                     try
@@ -400,7 +400,7 @@ namespace Lorvinor.Elvis.MQTT
                 }
                 else if (propertyName == tokenProperty.Name)
                 {
-                    valueList.Add(string.Format("{0}{1}", parentPathAndAddress.Item2, changedValue));
+                    valueList.Add(string.Format(CultureInfo.InvariantCulture, "{0}{1}", parentPathAndAddress.Item2, changedValue));
                 }
                 else
                 {
@@ -499,13 +499,13 @@ namespace Lorvinor.Elvis.MQTT
                 var lastToken = jToken as JValue;
                 if (lastToken != null)
                 {
-                    string s = lastToken.Value.ToString();
+                    string s = lastToken.ToString(CultureInfo.InvariantCulture);
                     valueAsString = s.StartsWith(itemToken) ? s.Substring(itemToken.Length) : null;
                 }
             }
             else
             {
-                valueAsString = (jToken as JValue)?.Value.ToString();
+                valueAsString = (jToken as JValue)?.ToString(CultureInfo.InvariantCulture);
             }
             return ConvertPlainStringToElvisValue(valueAsString, datapointType);
         }
