@@ -18,11 +18,9 @@ namespace Lorvinor.Elvis.MQTT.Design
     {
         private void MQTTDriverConfigurationCallback(AttributeCallbackBuilder builder)
         {
-            BrowsableAttribute istrue = BrowsableAttribute.Yes;
-
             builder.AddCustomAttributes(
                 "ConfigFile",
-                istrue,
+                BrowsableAttribute.Yes,
                 new CategoryAttribute(Resources.Category_MQTT),
                 new DisplayNameAttribute(Resources.PropertyDisplayName_MQTTDriverConfiguration_ConfigFile),
                 new DescriptionAttribute(Resources.PropertyDescription_MQTTDriverConfiguration_ConfigFile),
@@ -31,7 +29,7 @@ namespace Lorvinor.Elvis.MQTT.Design
 
             builder.AddCustomAttributes(
                 "HostName",
-                istrue,
+                BrowsableAttribute.Yes,
                 new CategoryAttribute(Resources.Category_MQTT),
                 new DisplayNameAttribute(Resources.PropertyDisplayName_HostName),
                 new DescriptionAttribute(Resources.PropertyDescription_HostName)
@@ -39,7 +37,7 @@ namespace Lorvinor.Elvis.MQTT.Design
 
             builder.AddCustomAttributes(
                 "Port",
-                istrue,
+                BrowsableAttribute.Yes,
                 new CategoryAttribute(Resources.Category_MQTT),
                 new DisplayNameAttribute(Resources.PropertyDisplayName_Port),
                 new DescriptionAttribute(Resources.PropertyDescription_Port)
@@ -47,7 +45,7 @@ namespace Lorvinor.Elvis.MQTT.Design
 
             builder.AddCustomAttributes(
                 "Secure",
-                istrue,
+                BrowsableAttribute.Yes,
                 new CategoryAttribute(Resources.Category_MQTT),
                 new DisplayNameAttribute(Resources.PropertyDisplayName_Secure),
                 new DescriptionAttribute(Resources.PropertyDescription_Secure)
@@ -55,7 +53,7 @@ namespace Lorvinor.Elvis.MQTT.Design
 
             builder.AddCustomAttributes(
                 "CertificateStore",
-                istrue,
+                BrowsableAttribute.Yes,
                 new CategoryAttribute(Resources.Category_MQTT),
                 new DisplayNameAttribute(Resources.PropertyDisplayName_CertificateStore),
                 new DescriptionAttribute(Resources.PropertyDescription_CertificateStore)
@@ -63,7 +61,7 @@ namespace Lorvinor.Elvis.MQTT.Design
 
             builder.AddCustomAttributes(
                 "ClientCertificateName",
-                istrue,
+                BrowsableAttribute.Yes,
                 new CategoryAttribute(Resources.Category_MQTT),
                 new DisplayNameAttribute(Resources.PropertyDisplayName_ClientCertificateName),
                 new DescriptionAttribute(Resources.PropertyDescription_ClientCertificateName)
@@ -71,7 +69,7 @@ namespace Lorvinor.Elvis.MQTT.Design
 
             builder.AddCustomAttributes(
                 "UserName",
-                istrue,
+                BrowsableAttribute.Yes,
                 new CategoryAttribute(Resources.Category_MQTT),
                 new DisplayNameAttribute(Resources.PropertyDisplayName_UserName),
                 new DescriptionAttribute(Resources.PropertyDescription_UserName)
@@ -79,7 +77,7 @@ namespace Lorvinor.Elvis.MQTT.Design
 
             builder.AddCustomAttributes(
                 "Password",
-                istrue,
+                BrowsableAttribute.Yes,
                 new CategoryAttribute(Resources.Category_MQTT),
                 new DisplayNameAttribute(Resources.PropertyDisplayName_Password),
                 new DescriptionAttribute(Resources.PropertyDescription_Password)
@@ -87,7 +85,7 @@ namespace Lorvinor.Elvis.MQTT.Design
 
             builder.AddCustomAttributes(
                 "Prefix",
-                istrue,
+                BrowsableAttribute.Yes,
                 new CategoryAttribute(Resources.Category_MQTT),
                 new DisplayNameAttribute(Resources.PropertyDisplayName_Prefix),
                 new DescriptionAttribute(Resources.PropertyDescription_Prefix)
