@@ -128,13 +128,13 @@ namespace Lorvinor.Elvis.MQTT.Design
                     InstallRoot
                 };
 
-                string inputParserTypeName;
+                string configTypeName;
 
                 if (context.Instance != null)
                 {
-                    inputParserTypeName = context.Instance.GetType().Name;
-                    if (inputParserTypeName == "WebRequestMessagingDriverConfiguration")
-                        inputParserTypeName = "WebRequestMessagingDriverConfig";
+                    configTypeName = context.Instance.GetType().Name;
+                    if (configTypeName == "WebRequestMessagingDriverConfiguration")
+                        configTypeName = "WebRequestMessagingDriverConfig";
 
                     string sourceFile = null;
 
@@ -179,14 +179,14 @@ namespace Lorvinor.Elvis.MQTT.Design
                 }
                 else
                 {
-                    inputParserTypeName = "GenericProcessDriverConfiguration";
+                    configTypeName = "GenericProcessDriverConfiguration";
                 }
 
                 return folders.
                     SelectMany(folder => Directory.GetFiles(folder, "*.xml")).
                     AsParallel().
                     WithDegreeOfParallelism(10).
-                    Where(configFile => IsConfigFile(configFile, inputParserTypeName)).
+                    Where(configFile => IsConfigFile(configFile, configTypeName)).
                     Select(Path.GetFileName).
                     Distinct().
                     OrderBy(name => name);
