@@ -377,7 +377,7 @@ namespace Lorvinor.Elvis.MQTT
             return token.ToString(Newtonsoft.Json.Formatting.None);
         }
 
-        private Tuple<List<JProperty>, List<object>> GetValueList(string topic, JToken token, object changedValue)
+        private Tuple<List<JProperty>, List<object>> GetValueList(string path, JToken token, object changedValue)
         {
             var tokenList = GetMarkedTokens(token);
 
@@ -385,7 +385,7 @@ namespace Lorvinor.Elvis.MQTT
             {
                 return null;
             }
-            Tuple<string, string> parentPathAndAddress = GetParentPathAndAddress(topic);
+            Tuple<string, string> parentPathAndAddress = GetParentPathAndAddress(path);
 
             List<object> valueList = new List<object>();
 
@@ -394,7 +394,7 @@ namespace Lorvinor.Elvis.MQTT
                 string tokenPath = parentPathAndAddress.Item1 + "." + tokenProperty.Name;
                 string propertyName = parentPathAndAddress.Item1.Substring(parentPathAndAddress.Item1.LastIndexOf(".", StringComparison.Ordinal) + 1);
 
-                if (tokenPath == topic)
+                if (tokenPath == path)
                 {
                     valueList.Add(changedValue);
                 }
@@ -455,8 +455,7 @@ namespace Lorvinor.Elvis.MQTT
             int startArrayIndex = -1;
             for (int i = 0; i < pathArray.Length; i++)
             {
-                string s = pathArray[i];
-                if (token.SelectToken(s) != null)
+                if (token.SelectToken(pathArray[i]) != null)
                 {
                     startArrayIndex = i;
                     break;
@@ -493,14 +492,14 @@ namespace Lorvinor.Elvis.MQTT
                     Log.Error("Could not find property " + path + " in topic " + topic);
                     return null;
                 }
-                string itemToken = path.Substring(lastDotIndex + 1);
+                string address = path.Substring(lastDotIndex + 1);
                 path = path.Substring(0, lastDotIndex);
                 jToken = token.SelectToken(path);
-                var lastToken = jToken as JValue;
-                if (lastToken != null)
+                var parentValue = jToken as JValue;
+                if (parentValue != null)
                 {
-                    string s = lastToken.ToString(CultureInfo.InvariantCulture);
-                    valueAsString = s.StartsWith(itemToken) ? s.Substring(itemToken.Length) : null;
+                    string s = parentValue.ToString(CultureInfo.InvariantCulture);
+                    valueAsString = s.StartsWith(address) ? s.Substring(address.Length) : null;
                 }
             }
             else
